@@ -93,7 +93,7 @@ namespace Inf2Setup {
     // Fetch the newest commit of the port as GitHub's ZIP of it and put it in place: into an empty folder as it is, or over an install
     // by replacing its top folders whole and merging the rest file by file.
     internal sealed class PortDownload : IJob {
-        private const string Repo = "TelsaBex/infamous2-port";
+        internal const string Repo = "TelsaBex/infamous2-port";
 
         // Only for the progress bar.
         private const long TotalGuess = 40L * 1024 * 1024;
@@ -182,9 +182,9 @@ namespace Inf2Setup {
             // volume.
             string tmp = dest.TrimEnd('\\') + ".unzip";
             Util.DeleteTree(tmp);
-            // The trailing backslash stops a sibling such as "x.unzipX" from passing the prefix
+            // The trailing separator stops a sibling such as "x.unzipX" from passing the prefix
             // test below.
-            string root = Path.GetFullPath(tmp).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(tmp).TrimEnd('\\') + Path.DirectorySeparatorChar;
             using (var zipFile = ZipFile.OpenRead(zip))
                 foreach (var entry in zipFile.Entries) {
                     if (cancel) throw new OperationCanceledException();

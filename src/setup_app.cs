@@ -193,7 +193,7 @@ namespace Inf2Setup
             // The candidates and their order are the same as the first three roots in
             // DefaultTarget.
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string sys = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows), sys = win.Length > 0 ? Path.GetPathRoot(win) : null;
             // C:\ is used when the Windows folder yields no root.
             if (string.IsNullOrEmpty(sys)) sys = "C:\\";
             foreach (string d in new string[] { Path.Combine(exeDir, "inFAMOUS2-port"),
@@ -215,7 +215,7 @@ namespace Inf2Setup
                 foreach (string ln in File.ReadAllLines(f))
                 {
                     string[] w = ln.Trim().Split(' ');
-                    if (w.Length == 2 && w[0] == "sample-author/infamous2-port") v = w[1];
+                    if (w.Length == 2 && w[0] == PortDownload.Repo) v = w[1];
                 }
                 return v;
             }
@@ -447,7 +447,7 @@ namespace Inf2Setup
         public static string DefaultTarget(string exeDir)
         {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string sys = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows), sys = win.Length > 0 ? Path.GetPathRoot(win) : null;
             if (string.IsNullOrEmpty(sys)) sys = "C:\\";
             string[] roots = { Path.Combine(exeDir, "inFAMOUS2-port"),
                 Path.Combine(local, "inFAMOUS2-port"), Path.Combine(sys, "inFAMOUS2-port") };
