@@ -8,11 +8,7 @@ namespace Inf2Setup.Tests {
     // Job, Checker and the parsing helpers the jobs rest on.
     public class JobTests : Temp {
         private static List<string> Lines(IJob job, int seconds = 30) {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (!job.Exited) {
-                Assert.True(sw.Elapsed.TotalSeconds < seconds, "timed out");
-                Thread.Sleep(20);
-            }
+            Until(() => job.Exited, seconds);
             return new List<string>(job.Lines);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace Inf2Setup.Tests {
@@ -15,7 +14,7 @@ namespace Inf2Setup.Tests {
         private static List<string> Run(PortDownload d, bool stop = false) {
             d.Start();
             if (stop) d.Kill();
-            while (!d.Exited) Thread.Sleep(20);
+            Until(() => d.Exited);
             var lines = new List<string> { d.ExitCode.ToString() };
             string line;
             while (d.Lines.TryDequeue(out line)) lines.Add(line);
