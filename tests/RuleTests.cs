@@ -71,7 +71,7 @@ namespace Inf2Setup.Tests {
 
         [Fact]
         public void NormalizeDiscFindsTheGameRoot() {
-            string disc = Path.GetDirectoryName(Path.GetDirectoryName(Make(@"d\PS3_GAME\PARAM.SFO")));
+            string disc = Game("d");
             Assert.Equal(disc, Util.NormalizeDisc(Path.Combine(disc, "PS3_GAME")));
             Assert.Equal(disc, Util.NormalizeDisc(disc + "\\"));
             Make(@"dump\AAA\PS3_GAME\PARAM.SFO");
@@ -85,7 +85,7 @@ namespace Inf2Setup.Tests {
         [Fact]
         public void DetectDiscReadsTheEmulatorsGameList() {
             string emu = Path.Combine(Dir, "emu");
-            string eu = Path.GetDirectoryName(Path.GetDirectoryName(Make(@"eu\PS3_GAME\PARAM.SFO")));
+            string eu = Game("eu");
             Make(@"emu\games\us\PS3_GAME\PARAM.SFO");
             Make(@"emu\rel\psn\PS3_GAME\PARAM.SFO");
             Make(@"emu\config\games.yml", "NPUA80638: rel/psn\nBCUS98125: $(EmulatorDir)games/us/\n"
@@ -100,7 +100,7 @@ namespace Inf2Setup.Tests {
 
         [Fact]
         public void FindRpcs3TakesTheConfiguredFolderOnlyWithTheEmulator() {
-            string emu = Path.GetDirectoryName(Make(@"emu\rpcs3.exe")), other = Path.GetDirectoryName(Make(@"other\rpcs3.exe"));
+            string emu = Emulator(), other = Emulator("other");
             Make(@"repo\config.local.json", "{\"rpcs3\": \"" + emu + "\"}");
             Assert.Equal(emu, Util.FindRpcs3(other, Repo));
             File.Delete(Path.Combine(emu, "rpcs3.exe"));

@@ -34,9 +34,9 @@ namespace Inf2Setup.Tests {
             return path;
         }
 
-        // A game folder and an emulator folder.
-        protected string Game() { return Path.GetDirectoryName(Path.GetDirectoryName(Make("disc/PS3_GAME/PARAM.SFO"))); }
-        protected string Emulator() { return Path.GetDirectoryName(Make("emu/rpcs3.exe")); }
+        // A game folder and an emulator folder below Dir.
+        protected string Game(string rel = "disc") { return Path.GetDirectoryName(Path.GetDirectoryName(Make(rel + "/PS3_GAME/PARAM.SFO"))); }
+        protected string Emulator(string rel = "emu") { return Path.GetDirectoryName(Make(rel + "/rpcs3.exe")); }
 
         protected static void Until(Func<bool> done, int seconds = 90) {
             var sw = Stopwatch.StartNew();
