@@ -824,8 +824,8 @@ namespace Inf2Setup
                 int code = Util.Capture(Util.PowerShellExe(), Util.PowerShellFile(script, false) + " -Disc " + Util.Arg(disc ?? "") + " -Rpcs3 " + Util.Arg(rpcs3 ?? ""), repo, 180000, out o, out e);
                 // Any text the script prints before its JSON is skipped. Parsing starts at
                 // whichever of [ or { comes first.
-                int brace = o.IndexOf('['), obj = o.IndexOf('{');
-                int start = brace >= 0 && (obj < 0 || brace < obj) ? brace : obj;
+                int bracket = o.IndexOf('['), obj = o.IndexOf('{');
+                int start = bracket >= 0 && (obj < 0 || bracket < obj) ? bracket : obj;
                 if (start < 0)
                 {
                     // The blocked test runs only when no JSON appeared at all.
@@ -842,9 +842,9 @@ namespace Inf2Setup
                 // A single object is accepted as a one-row list.
                 if (objs == null && data is Dictionary<string, object>) objs = new object[] { data };
                 if (objs == null) { error = "the checker's answer could not be read"; return rows; }
-                foreach (object obj2 in objs)
+                foreach (object item in objs)
                 {
-                    Dictionary<string, object> d = obj2 as Dictionary<string, object>;
+                    Dictionary<string, object> d = item as Dictionary<string, object>;
                     if (d == null) continue;
                     Row r = new Row();
                     object ok; if (d.TryGetValue("Ok", out ok) && ok is bool) r.Ok = (bool)ok;
