@@ -336,7 +336,7 @@ namespace Inf2Setup {
         private void Retime(string fresh, string old) {
             string src = Path.GetFullPath(fresh).TrimEnd('\\');
             DateTime now = DateTime.UtcNow;
-            int copied = 0, kept = 0;
+            int changed = 0, kept = 0;
             foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories)) {
                 if (cancel) throw new OperationCanceledException();
                 string counterpart = Path.Combine(old, file.Substring(src.Length + 1));
@@ -344,10 +344,10 @@ namespace Inf2Setup {
                     // Unchanged files keep their old time, so tools that judge by time see no
                     // change; a missing counterpart counts as new.
                     if (Util.SameFile(file, counterpart)) { File.SetLastWriteTimeUtc(file, File.GetLastWriteTimeUtc(counterpart)); kept++; }
-                    else { File.SetLastWriteTimeUtc(file, now); copied++; }
+                    else { File.SetLastWriteTimeUtc(file, now); changed++; }
                 } catch (Exception) { }
             }
-            Say("  " + copied + " files new or changed, " + kept + " unchanged");
+            Say("  " + changed + " files new or changed, " + kept + " unchanged");
         }
 
         /// <summary>
