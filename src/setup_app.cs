@@ -741,7 +741,7 @@ namespace Inf2Setup
             return i > j && int.TryParse(t.Substring(j, i - j), out p) ? p : -1;
         }
 
-        // At most TIMEOUT ms, else the whole process tree is killed.
+        // At most timeoutMs milliseconds, else the whole process tree is killed.
         public static int Capture(string file, string args, string dir, int timeoutMs, out string stdout, out string stderr)
         {
             ProcessStartInfo psi = new ProcessStartInfo(file, args);
