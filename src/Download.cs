@@ -1,3 +1,0 @@
-using System.Collections.Concurrent;
-namespace Inf2Setup {
-}
